@@ -91,13 +91,13 @@ public static class PluginBootstrap
         var y = yearOrShort >= 2000 ? yearOrShort % 100 : yearOrShort;
         return y switch
         {
-            20 => HostYear.Y20,
-            21 => HostYear.Y21,
-            22 => HostYear.Y22,
-            23 => HostYear.Y23,
-            24 => HostYear.Y24,
-            25 => HostYear.Y25,
-            26 => HostYear.Y26,
+            20 => HostYear.R20,
+            21 => HostYear.R21,
+            22 => HostYear.R22,
+            23 => HostYear.R23,
+            24 => HostYear.R24,
+            25 => HostYear.R25,
+            26 => HostYear.R26,
             _ => null,
         };
     }

@@ -45,7 +45,6 @@ public static class PluginFolderUpdater
                     product,
                     hostYear,
                     pluginDirectory,
-                    token: null,
                     excludeFileNames: excludeFileNames)
                 .GetAwaiter()
                 .GetResult();

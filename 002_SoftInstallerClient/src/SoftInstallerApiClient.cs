@@ -172,19 +172,19 @@ public sealed class SoftInstallerApiClient
 
             switch (item.Action)
             {
-                case SyncAction.DownloadFromServer:
+                case SyncAction.Download:
                     await DownloadFileAsync(product, hostYear, item.FileName, localFilePath, item.ServerLastWriteTimeUtc, cancellationToken);
                     break;
-                case SyncAction.DeleteLocal:
+                case SyncAction.Delete:
                     if (File.Exists(localFilePath))
                     {
                         File.Delete(localFilePath);
                     }
                     break;
-                case SyncAction.KeepConflict:
+                case SyncAction.Keep:
                     break;
             }
-            // KeepConflict items, and any other action, are still reported even though no local
+            // Keep items, and any other action, are still reported even though no local
             // change is made.
             applied.Add(item);
         }
