@@ -31,7 +31,7 @@ public partial class MainWindow : PELLADORBaseWindow
         if (savedLicense.HasValue)
         {
             if (string.IsNullOrWhiteSpace(LicenseUsernameBox.Text))
-                LicenseUsernameBox.Text = savedLicense.Value.Login;
+                LicenseUsernameBox.Text = savedLicense.Value.Username;
             if (string.IsNullOrEmpty(LicensePasswordBox.Text))
                 LicensePasswordBox.Text = savedLicense.Value.Password;
         }
@@ -234,7 +234,7 @@ public partial class MainWindow : PELLADORBaseWindow
     private void ApplyUiToOptions()
     {
         _options.Role = CurrentRole;
-        _options.SoftInstallerBaseUrl = "https://installer.vendor.example";
+        _options.SoftInstallerBaseUrl = SoftInstallerSync.DefaultBaseUrl;
         _options.ConnectionString = ConnectionStringBox.Text.Trim();
         _options.LicenseUsername = LicenseUsernameBox.Text.Trim();
         // The password is not trimmed, unlike the login, so leading and trailing spaces are kept.

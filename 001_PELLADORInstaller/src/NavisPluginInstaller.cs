@@ -84,8 +84,8 @@ public sealed class NavisPluginInstaller
                     host.HostYear!.Value,
                     stagingDir,
                     _options.SoftInstallerBaseUrl,
-                    logPlanFile: null,
-                    logInterval: null,
+                    fileExtensions: null,
+                    timeout: null,
                     log: _log,
                     cancellationToken: cancellationToken);
 

@@ -72,8 +72,8 @@ public sealed class RevitPluginInstaller
                 host.HostYear!.Value,
                 pluginDir,
                 _options.SoftInstallerBaseUrl,
-                logPlanFile: null,
-                logInterval: null,
+                fileExtensions: null,
+                timeout: null,
                 log: _log,
                 cancellationToken: cancellationToken);
 

@@ -10,7 +10,7 @@ namespace PELLADOR.Installer;
 /// </summary>
 public static class SoftInstallerSync
 {
-    public const string DefaultBaseUrl = "https://installer.example";
+    public static readonly string DefaultBaseUrl = TryReadBaseUrlFromSettings() ?? "https://installer.example";
     public const string SettingsFileName = "softinstaller.settings.json";
 
     public static Task<IReadOnlyList<SyncPlanItem>> SyncWorkerPayloadAsync(
@@ -22,8 +22,8 @@ public static class SoftInstallerSync
         string? bearerAccessToken = null)
     {
         return SyncProductAsync(
-            Product.Worker,
-            HostYear.Agnostic,
+            Product.WindowsServer,
+            HostYear.None,
             stagingDirectory,
             baseUrl,
             WorkerExtensions,
@@ -42,7 +42,7 @@ public static class SoftInstallerSync
         HostYear hostYear,
         string targetDirectory,
         string baseUrl,
-        IEnumerable<string> fileExtensions,
+        IEnumerable<string>? fileExtensions,
         TimeSpan? timeout,
         Action<string>? log,
         CancellationToken cancellationToken,
@@ -199,12 +199,12 @@ public static class SoftInstallerSync
                         item.ServerLastWriteTimeUtc,
                         cancellationToken);
                     break;
-                case SyncAction.DeleteLocal:
+                case SyncAction.Delete:
                     // A file that is already gone is not an error.
                     if (File.Exists(localPath))
                         File.Delete(localPath);
                     break;
-                case SyncAction.None:
+                case SyncAction.Keep:
                     break;
             }
 

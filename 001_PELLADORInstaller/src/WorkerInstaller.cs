@@ -131,7 +131,7 @@ public sealed class WorkerInstaller
         _log?.Invoke("Установка плагина Navisworks CollisionsExport (если Manage найден)...");
         try
         {
-            await new NavisPluginInstaller(_options, _log).InstallOrUpdateAsync(cancellationToken, useSoftInstaller: true);
+            await new NavisPluginInstaller(_options, _log).InstallOrUpdateAsync(cancellationToken, optional: true);
         }
         catch (Exception ex)
         {

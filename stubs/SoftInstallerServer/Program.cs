@@ -1,5 +1,6 @@
 // Stand-in for the SoftInstaller update server (the real one is not in this repository): only the
-// endpoints that SoftInstallerApiClient calls, with files kept on disk under --root.
+// endpoints that SoftInstallerApiClient calls, with files kept on disk under --root. It also stands
+// in for the licence server's token endpoint, which always refuses: the licence check stays in force.
 using System.Globalization;
 using System.Text.Json.Serialization;
 using SoftInstaller.Shared;
@@ -56,6 +57,10 @@ public static class SoftInstallerServer
             File.Delete(path);
             return Results.Ok();
         });
+
+        app.MapPost("/realms/{realm}/protocol/openid-connect/token", () => Results.Json(
+            new { error = "invalid_grant", error_description = "Stand-in licence server: every login is refused." },
+            statusCode: StatusCodes.Status401Unauthorized));
 
         return app;
     }
