@@ -66,7 +66,8 @@ public sealed class ServiceRegistrar
         if (!File.Exists(userFile) || !File.Exists(passwordFile))
             return;
 
-        var userName = JsonDocument.Parse(File.ReadAllText(userFile)).RootElement.GetProperty("userName").GetString();
+        using var logon = JsonDocument.Parse(File.ReadAllText(userFile));
+        var userName = logon.RootElement.GetProperty("userName").GetString();
         var password = LicenseCredentialStore.ReadProtected(passwordFile);
         foreach (var folder in Folders(skipWorkerUpdater: false))
             Sc("config", ServiceName(folder), "obj=", userName!, "password=", password);
