@@ -236,6 +236,7 @@ public partial class MainWindow : PELLADORBaseWindow
         _options.Role = CurrentRole;
         _options.SoftInstallerBaseUrl = SoftInstallerSync.DefaultBaseUrl;
         _options.ConnectionString = ConnectionStringBox.Text.Trim();
+        _options.InstallRoot = InstallRootBox.Text.Trim();
         _options.LicenseUsername = LicenseUsernameBox.Text.Trim();
         // The password is not trimmed, unlike the login, so leading and trailing spaces are kept.
         _options.LicensePassword = LicensePasswordBox.Text;
