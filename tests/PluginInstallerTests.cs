@@ -44,13 +44,13 @@ public class PluginInstallerTests
     }
 
     [Fact]
-    public void RevitUninstall_RemovesPluginFolderAndAddin()
+    public void RevitUninstall_WithoutLog_RemovesPluginFolderAndAddin()
     {
         var dir = RevitPluginInstaller.GetPluginDirectory(2023);
         StubServer.WriteFile(Path.Combine(dir, "a.dll"), "a", Old);
         StubServer.WriteFile(RevitPluginInstaller.GetAddinPath(2023), "<RevitAddIns />", Old);
 
-        SetupRunner.Uninstall(new SetupOptions { Role = SetupRole.Revit }, _log.Add);
+        SetupRunner.Uninstall(new SetupOptions { Role = SetupRole.Revit }, log: null);
 
         Assert.False(Directory.Exists(dir));
         Assert.False(File.Exists(RevitPluginInstaller.GetAddinPath(2023)));

@@ -12,10 +12,10 @@ public sealed class NavisPluginInstaller
     private readonly SetupOptions _options;
     private readonly Action<string> _log;
 
-    public NavisPluginInstaller(SetupOptions options, Action<string> log)
+    public NavisPluginInstaller(SetupOptions options, Action<string>? log)
     {
         _options = options;
-        _log = log;
+        _log = log ?? (_ => { });
     }
 
     public async Task InstallOrUpdateAsync(CancellationToken cancellationToken)

@@ -24,10 +24,10 @@ public sealed class RevitPluginInstaller
     private readonly SetupOptions _options;
     private readonly Action<string> _log;
 
-    public RevitPluginInstaller(SetupOptions options, Action<string> log)
+    public RevitPluginInstaller(SetupOptions options, Action<string>? log)
     {
         _options = options;
-        _log = log;
+        _log = log ?? (_ => { });
     }
 
     /// <summary>
