@@ -93,10 +93,15 @@ public sealed class WorkerInstaller
                 if (!_options.UpdateWorkersOnly)
                     WriteUpdaterAppsettings(_options.InstallRoot);
             }
+            catch
+            {
+                // A failed copy may already have overwritten local configs with the payload's, so
+                // they are written back before the backup goes.
+                RestorePreservedConfigs(backupRoot, _options.InstallRoot);
+                throw;
+            }
             finally
             {
-                // The backup is deleted even when the copy fails, so after a failure the preserved
-                // files are gone from temp.
                 TryDeleteDirectory(backupRoot);
             }
 
