@@ -277,8 +277,11 @@ public sealed class WorkerInstaller
         var payload = Path.Combine(installRoot, "Setup");
         Directory.CreateDirectory(payload);
         // Copies every top-level file next to the exe, not just the exe, so its runtime
-        // dependencies travel with it.
-        foreach (var file in Directory.EnumerateFiles(sourceDir, "*", SearchOption.TopDirectoryOnly))
+        // dependencies travel with it. An update run from the Setup copy itself copies nothing,
+        // since a file cannot be copied onto itself.
+        var fromSetupCopy = string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourceDir)),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(payload)), StringComparison.OrdinalIgnoreCase);
+        foreach (var file in fromSetupCopy ? [] : Directory.EnumerateFiles(sourceDir, "*", SearchOption.TopDirectoryOnly))
         {
             var name = Path.GetFileName(file);
             File.Copy(file, Path.Combine(payload, name), overwrite: true);
