@@ -204,7 +204,7 @@ public partial class MainWindow : PELLADORBaseWindow
         await RunBusyAsync(async ct =>
         {
             await SetupRunner.InstallOrUpdateAsync(_options, AppendLog, ct);
-            MessageBox.Show(this, SetupRunner.SuccessMessage(CurrentRole), Title,
+            MessageBox.Show(this, SetupRunner.SuccessMessage(_options.Role), Title,
                 MessageBoxButton.OK, MessageBoxImage.Information);
         });
     }
