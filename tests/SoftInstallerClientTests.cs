@@ -66,7 +66,7 @@ public class SoftInstallerClientTests
     }
 
     [Fact]
-    public async Task UpdateAndLoadMain_SyncsFromSettingsUrlThenLoadsMainAssembly()
+    public async Task UpdateAndLoadMain_OnHostUiThread_SyncsFromSettingsUrlThenLoadsMain_EachFolderResolves()
     {
         await using var server = await StubServer.StartAsync();
         var pluginDir = StubServer.TempDir();
@@ -75,14 +75,37 @@ public class SoftInstallerClientTests
         File.WriteAllText(Path.Combine(pluginDir, PluginBootstrap.SoftInstallerSettingsFileName), $"{{ \"baseUrl\": \"{server.Url}\" }}");
         var published = StubServer.TempDir();
         StubServer.EmitAssembly(Path.Combine(published, "Main.Test.dll"), "MainTest.Entry");
+        StubServer.EmitAssembly(Path.Combine(published, "Dependency.Test.dll"));
         await server.Client.PublishFolderAsync(Product.Revit, HostYear.R25, published);
 
-        var main = PluginBootstrap.UpdateAndLoadMain(
-            Product.Revit, PluginBootstrap.TryMapCadYear(2025), "Main.Test.dll", System.Reflection.Assembly.LoadFrom(loaderPath));
+        // The host's UI thread: blocked in the call, it runs nothing posted to it.
+        var loaded = new TaskCompletionSource<System.Reflection.Assembly>(TaskCreationOptions.RunContinuationsAsynchronously);
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            try
+            {
+                loaded.SetResult(PluginBootstrap.UpdateAndLoadMain(
+                    Product.Revit, PluginBootstrap.TryMapCadYear(2025), "Main.Test.dll", System.Reflection.Assembly.LoadFrom(loaderPath)));
+            }
+            catch (Exception ex)
+            {
+                loaded.SetException(ex);
+            }
+        }) { IsBackground = true }.Start();
+        var main = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.Equal(Path.Combine(pluginDir, "Main.Test.dll"), main.Location);
         Assert.Equal("MainTest.Entry", PluginBootstrap.CreateInstance(main, "MainTest.Entry").GetType().FullName);
         Assert.True(File.Exists(loaderPath));
+
+        // A second product from another folder: the first one's dependencies still resolve.
+        var otherDir = StubServer.TempDir();
+        StubServer.EmitAssembly(Path.Combine(otherDir, "OtherLoader.Test.dll"));
+        StubServer.EmitAssembly(Path.Combine(otherDir, "OtherMain.Test.dll"));
+        PluginBootstrap.UpdateAndLoadMain(
+            Product.Navisworks, null, "OtherMain.Test.dll", System.Reflection.Assembly.LoadFrom(Path.Combine(otherDir, "OtherLoader.Test.dll")));
+        Assert.Equal(Path.Combine(pluginDir, "Dependency.Test.dll"), System.Reflection.Assembly.Load("Dependency.Test").Location);
     }
 
     [Fact]
@@ -123,6 +146,13 @@ public class SoftInstallerClientTests
 
         Assert.Equal(["inside.dll"], applied.Select(i => i.FileName));
         Assert.False(File.Exists(Path.Combine(root, "evil.dll")));
+    }
+
+    private sealed class BlockedUiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+        }
     }
 
     /// <summary>Answers a plan that names one file outside the folder, and any file with a body.</summary>

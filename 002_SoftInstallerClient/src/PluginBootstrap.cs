@@ -9,7 +9,7 @@ namespace SoftInstaller.Client;
 public static class PluginBootstrap
 {
     private static readonly object ResolveSync = new();
-    private static string? _resolveDirectory;
+    private static readonly List<string> ResolveDirectories = new();
     private static bool _resolveRegistered;
 
     /// <summary>
@@ -161,7 +161,8 @@ public static class PluginBootstrap
     {
         lock (ResolveSync)
         {
-            _resolveDirectory = pluginDirectory;
+            if (!ResolveDirectories.Contains(pluginDirectory, StringComparer.OrdinalIgnoreCase))
+                ResolveDirectories.Add(pluginDirectory);
             if (_resolveRegistered)
             {
                 return;
@@ -176,10 +177,10 @@ public static class PluginBootstrap
     {
         try
         {
-            var pluginDir = _resolveDirectory;
-            if (string.IsNullOrWhiteSpace(pluginDir))
+            string[] pluginDirs;
+            lock (ResolveSync)
             {
-                return null;
+                pluginDirs = ResolveDirectories.ToArray();
             }
 
             var shortName = new AssemblyName(args.Name).Name;
@@ -189,8 +190,19 @@ public static class PluginBootstrap
                 return null;
             }
 
-            var candidate = Path.Combine(pluginDir, shortName + ".dll");
-            return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
+            // Every product's folder is searched, the requesting assembly's own folder first, so
+            // each product gets its dependencies from its own folder.
+            var requestingDir = Path.GetDirectoryName(args.RequestingAssembly?.Location);
+            foreach (var pluginDir in pluginDirs.OrderBy(dir => string.Equals(dir, requestingDir, StringComparison.OrdinalIgnoreCase) ? 0 : 1))
+            {
+                var candidate = Path.Combine(pluginDir, shortName + ".dll");
+                if (File.Exists(candidate))
+                {
+                    return Assembly.LoadFrom(candidate);
+                }
+            }
+
+            return null;
         }
         catch
         {

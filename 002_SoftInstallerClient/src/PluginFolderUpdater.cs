@@ -41,11 +41,13 @@ public static class PluginFolderUpdater
                 Timeout = timeout ?? TimeSpan.FromSeconds(60),
             };
             var api = new SoftInstallerApiClient(http);
-            return api.SyncFolderAsync(
+            // Run on the thread pool: blocking a host's UI thread on awaits that resume on that
+            // same thread would hang the host.
+            return Task.Run(() => api.SyncFolderAsync(
                     product,
                     hostYear,
                     pluginDirectory,
-                    excludeFileNames: excludeFileNames)
+                    excludeFileNames: excludeFileNames))
                 .GetAwaiter()
                 .GetResult();
         }
