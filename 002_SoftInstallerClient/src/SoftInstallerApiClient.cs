@@ -103,12 +103,15 @@ public sealed class SoftInstallerApiClient
         }
     }
 
-    public Task DeleteServerFileAsync(
+    public async Task DeleteServerFileAsync(
         Product product,
         HostYear hostYear,
         string fileName,
         CancellationToken cancellationToken = default)
-        => _httpClient.DeleteAsync($"api/products/{product}/{hostYear}/files/{Uri.EscapeDataString(fileName)}", cancellationToken);
+    {
+        using var response = await _httpClient.DeleteAsync($"api/products/{product}/{hostYear}/files/{Uri.EscapeDataString(fileName)}", cancellationToken);
+        response.EnsureSuccessStatusCode();
+    }
 
     public async Task<IReadOnlyList<SyncPlanItem>> SyncFolderAsync(
         Product product,
