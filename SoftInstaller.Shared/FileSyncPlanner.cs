@@ -44,11 +44,11 @@ public static class FileSyncPlanner
             {
                 // Both times are converted to UTC first so that offsets do not skew the
                 // comparison.
-                var serverTime = NormalizeUtc(local.LastWriteTimeUtc);
-                var clientTime = NormalizeUtc(server.LastWriteTimeUtc);
+                var localTime = NormalizeUtc(local.LastWriteTimeUtc);
+                var serverTime = NormalizeUtc(server.LastWriteTimeUtc);
                 var action = SyncAction.Keep;
-                if (serverTime < clientTime) action = SyncAction.Download;
-                result.Add(new SyncPlanItem(fileName, action, clientTime, serverTime, server.SizeBytes, local.SizeBytes));
+                if (localTime < serverTime) action = SyncAction.Download;
+                result.Add(new SyncPlanItem(fileName, action, serverTime, localTime, server.SizeBytes, local.SizeBytes));
             }
         }
 
