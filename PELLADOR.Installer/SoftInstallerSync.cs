@@ -66,7 +66,7 @@ public static class SoftInstallerSync
         }
 
         var client = new SoftInstallerApiClient(http);
-        var applied = await SyncWorkerFolderRecursiveAsync(
+        var applied = await SyncFolderRecursiveAsync(
             client,
             product,
             hostYear,
@@ -149,7 +149,7 @@ public static class SoftInstallerSync
             .Replace("\"", "\\\"", StringComparison.Ordinal);
     }
 
-    private static async Task<IReadOnlyList<SyncPlanItem>> SyncWorkerFolderRecursiveAsync(
+    private static async Task<IReadOnlyList<SyncPlanItem>> SyncFolderRecursiveAsync(
         SoftInstallerApiClient client,
         Product product,
         HostYear hostYear,
