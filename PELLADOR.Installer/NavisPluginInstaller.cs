@@ -1,4 +1,3 @@
-using PELLADOR.Installer;
 using SoftInstaller.Shared;
 
 namespace PELLADOR.Installer;

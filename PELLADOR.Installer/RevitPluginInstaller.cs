@@ -1,5 +1,4 @@
 using System.IO;
-using PELLADOR.Installer;
 using SoftInstaller.Shared;
 
 namespace PELLADOR.Installer;

@@ -263,7 +263,7 @@ public sealed class WorkerInstaller
             var dir = Path.GetDirectoryName(asmLoc);
             if (!string.IsNullOrWhiteSpace(dir))
             {
-                sourceDir = dir!;
+                sourceDir = dir;
                 exe = FindInstallerExe(sourceDir);
             }
         }
@@ -288,7 +288,7 @@ public sealed class WorkerInstaller
         }
 
         var canonical = Path.Combine(payload, "PELLADOR.Installer.exe");
-        var bundled = Path.Combine(payload, Path.GetFileName(exe!));
+        var bundled = Path.Combine(payload, Path.GetFileName(exe));
         // Also stored under the fixed name PELLADOR.Installer.exe, so scripts can call it without
         // knowing the name it was shipped under.
         if (!string.Equals(bundled, canonical, StringComparison.OrdinalIgnoreCase) && File.Exists(bundled))
