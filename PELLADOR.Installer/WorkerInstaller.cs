@@ -274,27 +274,27 @@ public sealed class WorkerInstaller
             return;
         }
 
-        var payload = Path.Combine(installRoot, "Setup");
-        Directory.CreateDirectory(payload);
+        var setupDirectory = Path.Combine(installRoot, "Setup");
+        Directory.CreateDirectory(setupDirectory);
         // Copies every top-level file next to the exe, not just the exe, so its runtime
         // dependencies travel with it. An update run from the Setup copy itself copies nothing,
         // since a file cannot be copied onto itself.
         var fromSetupCopy = string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourceDir)),
-            Path.TrimEndingDirectorySeparator(Path.GetFullPath(payload)), StringComparison.OrdinalIgnoreCase);
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(setupDirectory)), StringComparison.OrdinalIgnoreCase);
         foreach (var file in fromSetupCopy ? [] : Directory.EnumerateFiles(sourceDir, "*", SearchOption.TopDirectoryOnly))
         {
             var name = Path.GetFileName(file);
-            File.Copy(file, Path.Combine(payload, name), overwrite: true);
+            File.Copy(file, Path.Combine(setupDirectory, name), overwrite: true);
         }
 
-        var canonical = Path.Combine(payload, "PELLADOR.Installer.exe");
-        var bundled = Path.Combine(payload, Path.GetFileName(exe));
+        var canonical = Path.Combine(setupDirectory, "PELLADOR.Installer.exe");
+        var bundled = Path.Combine(setupDirectory, Path.GetFileName(exe));
         // Also stored under the fixed name PELLADOR.Installer.exe, so scripts can call it without
         // knowing the name it was shipped under.
         if (!string.Equals(bundled, canonical, StringComparison.OrdinalIgnoreCase) && File.Exists(bundled))
             File.Copy(bundled, canonical, overwrite: true);
 
-        _log?.Invoke($"Скопирован Setup → {payload}");
+        _log?.Invoke($"Скопирован Setup → {setupDirectory}");
     }
 
     private static string? FindInstallerExe(string directory)
